@@ -54,6 +54,8 @@ namespace MohicanModule.PHP
                 if (rdlen == 0) break;
                 sum += rdlen;
             }
+            sr.Close();
+            proc.Close();
 
             // Trims the buffer to the bytes actually read, so res.Length below is the output size.
             Array.Resize(ref res, sum);
@@ -70,14 +72,14 @@ namespace MohicanModule.PHP
                 // Each CRLF-terminated line of the program output becomes a response header line,
                 // after the server's own headers; the scan stops with i on the first CR of the
                 // blank line.
-                for (; i < res.Length; i++)
+                for (; i + 1 < res.Length; i++)
                 {
                     if ((res[i] == Convert.ToByte('\r')) && (res[i + 1] == Convert.ToByte('\n')))
                     {
                         var ss = Encoding.UTF8.GetString(res, a, i - a);
                         AddStringToHeader(ss);
                         a = i + 2;
-                        if (
+                        if ((i + 3 < res.Length) &&
                             (res[i] == Convert.ToByte('\r')) && (res[i + 1] == Convert.ToByte('\n')) &&
                             (res[i + 2] == Convert.ToByte('\r')) && (res[i + 3] == Convert.ToByte('\n')))
                         {
@@ -102,7 +104,7 @@ namespace MohicanModule.PHP
                     return ServerRV;
                 }
                 var buffer = new byte[len];
-                Array.Copy(res, i, buffer, 0, len);
+                Array.Copy(res, res.Length - len, buffer, 0, len);
 
 
                 if (len > 0)
@@ -202,13 +204,23 @@ namespace MohicanModule.PHP
                 sw = proc.StandardInput;
                 sr = proc.StandardOutput;
                 err = proc.StandardError;
+                // The error stream is drained in the background, so a program that writes much to
+                // it never blocks on a full pipe.
+                err.BaseStream.CopyToAsync(Stream.Null).ContinueWith(t => err.Close());
                 sw.AutoFlush = true;
 
                 // Only POST sends a body; stdin is always closed so the program sees end of input
                 // instead of waiting.
                 if (ModDataExch.ReqInfo.CommandName == "POST")
                 {
-                    sw.BaseStream.Write(ModDataExch.PostData, 0, ModDataExch.PostData.Length);
+                    try
+                    {
+                        sw.BaseStream.Write(ModDataExch.PostData, 0, ModDataExch.PostData.Length);
+                    }
+                    catch (IOException)
+                    {
+                        // The program ended without reading the whole body; its output is still served.
+                    }
                 }
                 sw.Close();
             }

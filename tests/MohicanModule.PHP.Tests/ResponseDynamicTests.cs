@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using MohicanCommon;
 using Xunit;
 
@@ -38,7 +39,7 @@ namespace MohicanModule.PHP.Tests
             var response = new ResponseDynamic { ClientSocket = socket };
             response.Parameters["interpreter"] = interpreter;
             var parts = target.Split('?');
-            var result = response.DoServe(new ModuleDataExchange
+            var serving = Task.Run(() => response.DoServe(new ModuleDataExchange
             {
                 ServerSoftwareName = "Test",
                 PostData = Encoding.UTF8.GetBytes(body),
@@ -54,10 +55,11 @@ namespace MohicanModule.PHP.Tests
                     ParamContentLength = body.Length,
                     ConnectionType = ConnectionType.Close
                 }
-            });
+            }));
+            Assert.True(serving.Wait(TimeSpan.FromSeconds(30)), "DoServe did not return");
             socket.Close();
             answer = new StreamReader(client.GetStream()).ReadToEnd();
-            return result;
+            return serving.Result;
         }
 
         [Fact]
@@ -68,6 +70,9 @@ namespace MohicanModule.PHP.Tests
             Assert.StartsWith("HTTP/1.1 200 OK\r\n", answer);
             Assert.Contains("Server: Test\r\nHost: localhost\r\nConnection: close\r\nContent-Type: text/plain\r\n", answer);
             Assert.EndsWith("\r\nContent-length: 12\r\n\r\nGET a=1&b=2\n", answer);
+            Script(Path.Combine(dir, "www", "noisy.exe"), "head -c 200000 /dev/zero >&2\n" + Header + "echo done\n");
+            Assert.Equal(SendRetVal.OK, Serve("GET", "/noisy.exe", "", "", out answer));
+            Assert.EndsWith("\r\n\r\ndone\n", answer);
         }
 
         [Fact]
