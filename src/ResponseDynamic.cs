@@ -68,7 +68,7 @@ namespace MohicanModule.PHP
                 if (ModDataExch.ReqInfo.ParamHost != "") AddItemToHeader("Host", ModDataExch.ReqInfo.ParamHost);
                 AddItemToHeader("Connection", Connection2String(ModDataExch.ReqInfo.ConnectionType));
                 var i = 0;
-                var a = 0;
+                var lineStart = 0;
                 // Each CRLF-terminated line of the program output becomes a response header line,
                 // after the server's own headers; the scan stops with i on the first CR of the
                 // blank line.
@@ -76,9 +76,9 @@ namespace MohicanModule.PHP
                 {
                     if ((res[i] == Convert.ToByte('\r')) && (res[i + 1] == Convert.ToByte('\n')))
                     {
-                        var ss = Encoding.UTF8.GetString(res, a, i - a);
-                        AddStringToHeader(ss);
-                        a = i + 2;
+                        var line = Encoding.UTF8.GetString(res, lineStart, i - lineStart);
+                        AddStringToHeader(line);
+                        lineStart = i + 2;
                         if ((i + 3 < res.Length) &&
                             (res[i] == Convert.ToByte('\r')) && (res[i + 1] == Convert.ToByte('\n')) &&
                             (res[i + 2] == Convert.ToByte('\r')) && (res[i + 3] == Convert.ToByte('\n')))
