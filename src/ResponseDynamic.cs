@@ -74,14 +74,14 @@ namespace MohicanModule.PHP
                 // blank line.
                 for (; i + 1 < res.Length; i++)
                 {
-                    if ((res[i] == Convert.ToByte('\r')) && (res[i + 1] == Convert.ToByte('\n')))
+                    if ((res[i] == '\r') && (res[i + 1] == '\n'))
                     {
                         var line = Encoding.UTF8.GetString(res, lineStart, i - lineStart);
                         AddStringToHeader(line);
                         lineStart = i + 2;
                         if ((i + 3 < res.Length) &&
-                            (res[i] == Convert.ToByte('\r')) && (res[i + 1] == Convert.ToByte('\n')) &&
-                            (res[i + 2] == Convert.ToByte('\r')) && (res[i + 3] == Convert.ToByte('\n')))
+                            (res[i] == '\r') && (res[i + 1] == '\n') &&
+                            (res[i + 2] == '\r') && (res[i + 3] == '\n'))
                         {
                             break;
                         }
